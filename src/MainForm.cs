@@ -147,7 +147,17 @@ namespace AccuInfo
             _btnRefresh.Click += (_, __) => StartRead();
             _btnReport.Click += (_, __) => SaveReport();
             _btnCopy.Click += (_, __) => CopyDetails();
-            _cboBattery.SelectedIndexChanged += (_, __) => ShowSelected();
+            _cboBattery.SelectedIndexChanged += (_, __) =>
+            {
+                _chartCharge.Reset();
+                _chartPower.Reset();
+                foreach (var s in Selected?.Samples ?? new List<BatterySample>())
+                {
+                    _chartCharge.AddPoint(s.T, s.Percent);
+                    _chartPower.AddPoint(s.T, s.Watts);
+                }
+                ShowSelected();
+            };
             _numWindow.ValueChanged += (_, __) =>
             {
                 _chartCharge.WindowSeconds = (double)_numWindow.Value;
@@ -387,6 +397,7 @@ namespace AccuInfo
                 if (_reportedProblems.Add(p)) AddLog(p);
 
             bool changed = r.Batteries.Count != _batteries.Count || !_firstReadDone;
+            var previous = new List<BatteryInfo>(_batteries);
             _batteries.Clear();
             _batteries.AddRange(r.Batteries);
 
@@ -402,6 +413,14 @@ namespace AccuInfo
                     if (series.Count > 200000) series.RemoveRange(0, 50000);
                 }
                 b.Samples = series;
+
+                var before = previous.Find(p => p.Index == b.Index);
+                if (before != null && before.StateText != b.StateText)
+                {
+                    AddLog("Battery " + (b.Index + 1) + " is now " + b.StateText.ToLowerInvariant());
+                    _chartCharge.AddMark(now);
+                    _chartPower.AddMark(now);
+                }
             }
 
             if (changed) RebuildBatteryList();
