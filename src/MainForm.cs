@@ -611,7 +611,7 @@ namespace AccuInfo
 
                 try
                 {
-                    ReportBuilder.MainFormVersion = VersionText;
+                    ReportBuilder.AppVersion = VersionText;
                     ReportBuilder.AppCopyright = Copyright;
                     System.IO.File.WriteAllText(dlg.FileName, ReportBuilder.Build(data),
                                                 new System.Text.UTF8Encoding(false));

@@ -4,7 +4,7 @@ namespace AccuInfo
 {
     internal static class ReportBuilder
     {
-        public static string MainFormVersion = "v.1.0.0";
+        public static string AppVersion = "v.1.0.0";
         public static string AppCopyright = "(C) SOLTAVEX.NET";
         public const  string AppSite = "soltavex.example";
 
@@ -581,7 +581,7 @@ details[open] summary { margin-bottom: 14px; }
 
         static void AppendFooter(System.Text.StringBuilder sb, ReportData d)
         {
-            sb.Append("<footer class=\"foot\"><span>AccuInfo ").Append(Esc(MainFormVersion))
+            sb.Append("<footer class=\"foot\"><span>AccuInfo ").Append(Esc(AppVersion))
                 .Append("</span><span>Generated ").Append(d.Generated.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture)).Append("</span>")
                 .Append("<span><a href=\"https://").Append(AppSite).Append("\">").Append(Esc(AppCopyright)).Append("</a></span>")
                 .Append("</footer>\n");
