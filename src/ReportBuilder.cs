@@ -480,17 +480,17 @@ details[open] summary { margin-bottom: 14px; }
         // x for an elapsed time, y for a value. Both clamp to the plot rectangle so a
         // stray sample cannot push a path outside the SVG.
         static double X(double t, double duration) =>
-            padL_() + Math.Min(1, Math.Max(0, t / duration)) * plotW_();
+            PadL + Math.Min(1, Math.Max(0, t / duration)) * PlotW;
 
         static double Y(double v, double yMax) =>
-            padT_() + plotH_() - Math.Min(1, Math.Max(0, v / yMax)) * plotH_();
+            PadT + PlotH - Math.Min(1, Math.Max(0, v / yMax)) * PlotH;
 
         // Geometry is fixed by the SVG's own 1000x300 viewBox, so these are constants
         // here rather than threaded through every method.
-        static double padL_() => 58;
-        static double padT_() => 14;
-        static double plotW_() => 926;
-        static double plotH_() => 256;
+        const double PadL = 58;
+        const double PadT = 14;
+        const double PlotW = 926;
+        const double PlotH = 256;
 
         // Bucket the samples down to no more than MaxBuckets points, keeping the
         // minimum, mean and maximum of the values inside each one.
