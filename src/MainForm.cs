@@ -120,7 +120,7 @@ namespace AccuInfo
         public MainForm()
         {
             Text = "AccuInfo - battery information";
-	        AppIcon.Apply(this);
+            AppIcon.Apply(this);
             Font = new Font("Segoe UI", 9F);
             MinimumSize = new Size(1000, 680);
             Size = new Size(1180, 840);

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Linq;
 using System.IO;
-using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
@@ -49,8 +46,8 @@ namespace AccuInfo
                 Generated = now,
                 Batteries = found,
                 Power     = BatteryReader.ReadPowerStatus(),
-                Vendor = sys.Item1, Model = sys.Item2, Bios = sys.Item3,
-                SystemSerial = sys.Item4, Chassis = sys.Item5,
+                Vendor = sys.Vendor, Model = sys.Model, Bios = sys.Bios,
+                SystemSerial = sys.Serial, Chassis = sys.Chassis,
             };
             foreach (string line in prog) data.Events.Add((now, line));
 

@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Management;
-using System.Security.Principal;
-using System.Windows.Forms;
 
 namespace AccuInfo
 {
