@@ -53,7 +53,7 @@ namespace AccuInfo
 
             try
             {
-                ReportBuilder.AppVersion = MainForm.VersionText;
+                ReportBuilder.AppVersion      = MainForm.VersionText;
                 ReportBuilder.AppCopyright    = MainForm.Copyright;
                 File.WriteAllText(path, ReportBuilder.Build(data), new UTF8Encoding(false));
                 Console.WriteLine("Report written: " + path);
